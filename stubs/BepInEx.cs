@@ -131,7 +131,6 @@ namespace BepInEx.Configuration
                 Description = configDescription,
                 Value = (T)(range != null ? range.Clamp(value) : value),
             };
-            _entries.RemoveAll(e => e.Section == section && e.Key == key);
             _entries.Add(entry);
             Save();
             return entry;

@@ -114,10 +114,9 @@ namespace Jotunn.Managers
             return table;
         }
 
-        public bool AddPiece(CustomPiece customPiece)
+        public void AddPiece(CustomPiece customPiece)
         {
             GetPieceTable(customPiece.PieceTable).m_pieces.Add(customPiece.PiecePrefab);
-            return true;
         }
     }
 }
