@@ -80,7 +80,7 @@ public class ZNetScene : MonoBehaviour
             .SetColor("_EmissionColor", new Color(1f, 0.35f, 0.05f));
         Item("Gold", Gradient("gold_item_d", new Color(0.45f, 0.3f, 0.05f), new Color(1f, 0.85f, 0.35f)), 0.9f, 0.8f);
 
-        // Brown wood grain crossed by two grey straps, with a blended row at each strap edge.
+        // Brown wood grain crossed by two grey straps, each with a blended first row (a soft edge).
         Color Mixed(int x, int y, int size)
         {
             Color wood = Brown(0.7f + 0.3f * (x * 5 % 7) / 6f);
