@@ -751,6 +751,7 @@ namespace StabilityBeams
                 else
                 {
                     StabilityBeamsPlugin.Log.LogWarning($"Could not decode texture: {path}");
+                    UnityEngine.Object.Destroy(tex);
                     tex = null;
                 }
             }
