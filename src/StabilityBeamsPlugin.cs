@@ -112,8 +112,8 @@ namespace StabilityBeams
             List<string> bases = BasePrefabs.Value.Split(new[] { ',', ';' }, StringSplitOptions.RemoveEmptyEntries)
                 .Select(n => n.Trim()).Where(n => n.Length > 0).ToList();
 
-            // Tiers are fixed at 1..4, matching Tiers.Count and the entries defined in BindAll.
-            for (int tier = 1; tier <= 4; tier++)
+            // Tiers run from 1 to Tiers.Count, the entries defined in BindAll.
+            for (int tier = 1; tier <= Tiers.Count; tier++)
             {
                 TierDef def = Tiers.Get(tier);
                 if (!def.Enabled.Value)
